@@ -128,7 +128,6 @@ namespace LicenseManagerService
                     long Full = clientInfo.PeriodicVolumeMax;
                     // Convert.ToInt32 throws OverflowException if a volume exceeds int range.
                     int percent = GetPercentage(Convert.ToInt32(clientInfo.PeriodicVolumeCurrent), Convert.ToInt32(clientInfo.PeriodicVolumeMax));
-                    File.AppendAllText(@Globals.WorkDir + "\\LogFile.txt", percent.ToString()+"_"+ GetPercentage(Convert.ToInt32(clientInfo.PeriodicVolumeCurrent), Convert.ToInt32(clientInfo.PeriodicVolumeMax)).ToString());
                     
                     
 
