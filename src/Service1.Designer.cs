@@ -19,7 +19,7 @@ namespace LicenseManagerService
         {
             this.timer2 = new System.Timers.Timer();
             ((System.ComponentModel.ISupportInitialize)(this.timer2)).BeginInit();
-            this.timer2.Enabled = true;
+            this.timer2.Enabled = false;
             this.timer2.Elapsed += new System.Timers.ElapsedEventHandler(this.timer2_Elapsed);
             this.ServiceName = "Service1";
             ((System.ComponentModel.ISupportInitialize)(this.timer2)).EndInit();

@@ -62,6 +62,8 @@ namespace LicenseManagerService
             {
                 File.WriteAllText(@Globals.WorkDir + "\\LogFile.txt", "Date|License Type|Current Count|Full Count" + Environment.NewLine);
             }
+            // The timer starts only once the settings that RunTask reads are loaded.
+            timer2.Enabled = true;
         }
 
         protected override void OnStop()
@@ -222,8 +224,8 @@ namespace LicenseManagerService
         }
 
         /// <summary>
-        /// Fires every TimerInt milliseconds; the check runs only when today's date equals the
-        /// stored NextRun exactly.
+        /// Fires every TimerInt milliseconds; the check runs once today's date has reached the
+        /// stored NextRun.
         /// </summary>
         private void timer2_Elapsed(object sender, ElapsedEventArgs e)
         {
@@ -231,20 +233,21 @@ namespace LicenseManagerService
             rk = rk.CreateSubKey("SOFTWARE\\Wow6432Node\\LicenseManager\\");
             DateTime nt = Convert.ToDateTime(rk.GetValue("NextRun"));
             DateTime td = DateTime.Now;
-            // A missed day, such as the service being stopped, leaves NextRun in the past and no
-            // check runs until the service restarts.
-            if (nt == td.Date)
+            // A missed day, such as RunTask failing all day, leaves NextRun in the past, so the
+            // check runs on the next tick.
+            if (nt <= td.Date)
             {
                 //Tasks      
                 
 
                 RunTask();
                 // Rescheduling after RunTask means an exception there leaves NextRun unchanged, so
-                // the task retries on each tick that day.
+                // the task retries on each tick until it succeeds.
                 rk.SetValue("NextRun", DateTime.Now.Date.AddDays(7));
                 File.AppendAllText(@Globals.WorkDir + "\\LogFile.txt", Environment.NewLine);
                     
             }        
+            rk.Close();
         }
     }
 }

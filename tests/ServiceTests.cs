@@ -131,7 +131,7 @@ namespace LicenseManagerService.Tests
         }
 
         [Fact]
-        public void TimerRunsTheCheckOnNextRunDayOnly()
+        public void TimerRunsTheCheckFromNextRunDayOn()
         {
             string workDir = Start("SN-2\nScan|90|100|0|0\n", timerInt: 3000);
             TakeMails();
@@ -149,6 +149,15 @@ namespace LicenseManagerService.Tests
             System.Threading.Thread.Sleep(6500);
             Assert.Equal(4, Log(workDir).Length);
             Assert.Empty(TakeMails());
+
+            Key().SetValue("NextRun", DateTime.Now.Date.AddDays(-1));
+            watch.Restart();
+            while (Log(workDir).Length < 7 && watch.ElapsedMilliseconds < 20000)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Equal(7, Log(workDir).Length);
+            Assert.Single(TakeMails());
         }
 
         [Fact]
