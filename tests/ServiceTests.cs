@@ -104,9 +104,16 @@ namespace LicenseManagerService.Tests
             return mails;
         }
 
+        /// <summary>
+        /// Reads the log while letting the service append to it; a plain read would make its
+        /// append fail with a sharing violation.
+        /// </summary>
         static string[] Log(string workDir)
         {
-            return File.ReadAllLines(Path.Combine(workDir, "LogFile.txt"));
+            using (var reader = new StreamReader(new FileStream(Path.Combine(workDir, "LogFile.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.None).Reverse().Skip(1).Reverse().ToArray();
+            }
         }
 
         [Fact]
@@ -138,7 +145,7 @@ namespace LicenseManagerService.Tests
             Key().SetValue("NextRun", DateTime.Now.Date);
 
             var watch = Stopwatch.StartNew();
-            while (!File.ReadAllText(Path.Combine(workDir, "LogFile.txt")).EndsWith(Environment.NewLine + Environment.NewLine) && watch.ElapsedMilliseconds < 20000)
+            while (Log(workDir).Last() != "" && watch.ElapsedMilliseconds < 20000)
             {
                 System.Threading.Thread.Sleep(100);
             }
