@@ -2,7 +2,6 @@ using Kofax.SAL.Client;
 using Limilabs.Client.SMTP;
 using Limilabs.Mail;
 using Limilabs.Mail.Headers;
-using Limilabs.Mail.MIME;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
@@ -54,7 +53,7 @@ namespace LicenseManagerService
             // date check in timer2_Elapsed decides whether work runs.
             Globals.TimerInt = Convert.ToInt32(rk.GetValue("TimerInt").ToString());
             
-            timer2.Interval =Convert.ToDouble(Globals.TimerInt);
+            timer2.Interval = Globals.TimerInt;
 
             // The header row is written once, when the log file does not exist yet; later runs
             // only append to it.
@@ -182,7 +181,7 @@ namespace LicenseManagerService
             builder.Subject = "Kofax license report from " + Globals.CompanyName;
             builder.Text = "License report from " + Globals.CompanyName + " with serialno: "+ Globals.SerialNo+ " See attached logfile";
             // The whole log file is attached, including all earlier weekly runs.
-            MimeData attachment = builder.AddAttachment(Globals.WorkDir + "\\LogFile.txt");
+            builder.AddAttachment(Globals.WorkDir + "\\LogFile.txt");
             var message = builder.Create();
             using (Smtp client = new Smtp())
             {
