@@ -230,15 +230,12 @@ namespace LicenseManagerService
         {
             RegistryKey rk = Registry.LocalMachine;
             rk = rk.CreateSubKey("SOFTWARE\\Wow6432Node\\LicenseManager\\");
-            DateTime nt = Convert.ToDateTime(rk.GetValue("NextRun"));
-            DateTime td = DateTime.Now;
+            DateTime nextRun = Convert.ToDateTime(rk.GetValue("NextRun"));
+            DateTime now = DateTime.Now;
             // A missed day, such as RunTask failing all day, leaves NextRun in the past, so the
             // check runs on the next tick.
-            if (nt <= td.Date)
+            if (nextRun <= now.Date)
             {
-                //Tasks      
-                
-
                 RunTask();
                 // Rescheduling after RunTask means an exception there leaves NextRun unchanged, so
                 // the task retries on each tick until it succeeds.
